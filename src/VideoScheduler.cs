@@ -1,0 +1,6 @@
+namespace DrataLin
+{
+    public class VideoScheduler
+    {
+    }
+}
