@@ -672,7 +672,7 @@ namespace DrataLin
                 {
                     foreach (string v in todaysSchedule.Videos)
                     {
-                        string localFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "videos", v);
+                        string localFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
                         if (!File.Exists(localFilePath))
                         {
                         

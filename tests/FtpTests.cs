@@ -1,0 +1,68 @@
+using DrataLin;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Tests
+{
+    public class FtpTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "torritix-ftp-" + Guid.NewGuid().ToString("N"));
+        readonly Process server;
+
+        public FtpTests()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Videos"));
+            Directory.CreateDirectory(Path.Combine(root, "StubFiles"));
+            File.WriteAllText(Path.Combine(root, "Videos", "clip.mp4"), "clip bytes");
+            File.WriteAllText(Path.Combine(root, "StubFiles", "one.dll"), "1");
+            File.WriteAllText(Path.Combine(root, "StubFiles", "two.txt"), "2");
+            server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p 2121 -u user -P secret -d " + root)
+            {
+                UseShellExecute = false, RedirectStandardError = true
+            });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", 2121).Close();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void DownloadsFilesAndListsFolder()
+        {
+            ftp client = new ftp("ftp://127.0.0.1:2121", "user", "secret");
+            string local = Path.Combine(root, "downloaded.mp4");
+            client.download("Videos/clip.mp4", local);
+            Assert.Equal("clip bytes", File.ReadAllText(local));
+
+            string[] names = client.directoryListSimple("StubFiles");
+            Assert.Contains("one.dll", names);
+            Assert.Contains("two.txt", names);
+        }
+
+        [Fact]
+        public void MissingFileOrWrongPasswordThrows()
+        {
+            Assert.Throws<WebException>(() => new ftp("ftp://127.0.0.1:2121", "user", "secret").download("Videos/none.mp4", Path.Combine(root, "none.mp4")));
+            Assert.Throws<WebException>(() => new ftp("ftp://127.0.0.1:2121", "user", "wrong").directoryListSimple("StubFiles"));
+        }
+    }
+}
