@@ -4,11 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
 
 namespace Tests
 {
-    public class FtpTests : IDisposable
+    public class FtpTests : PlayerTest
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "torritix-ftp-" + Guid.NewGuid().ToString("N"));
         readonly Process server;
@@ -38,8 +39,9 @@ namespace Tests
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
+            base.Dispose();
             server.Kill();
             server.WaitForExit();
             Directory.Delete(root, true);
@@ -56,6 +58,20 @@ namespace Tests
             string[] names = client.directoryListSimple("StubFiles");
             Assert.Contains("one.dll", names);
             Assert.Contains("two.txt", names);
+        }
+
+        [Fact]
+        public void DownloadWorkerFetchesMissingVideoIntoVideos()
+        {
+            string local = Path.Combine(Dir, "Videos", "clip.mp4");
+            File.Delete(local);
+            FormHome home = Home("2001");
+            home.todaysSchedule = TodaySchedule("1", "2001", "clip.mp4");
+            typeof(FormHome).GetField("ftp", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, new ftp("ftp://127.0.0.1:2121", "user", "secret"));
+            typeof(FormHome).GetField("startedPlay", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, true);
+            Call(home, "backgroundWorker_FileDownload_DoWork", null, null);
+            Assert.Equal("clip bytes", File.ReadAllText(local));
+            Assert.Equal("clip", Field<AxWMPLib.AxWindowsMediaPlayer>(home, "axWindowsMediaPlayer_Torritix").currentPlaylist[0].name);
         }
 
         [Fact]
