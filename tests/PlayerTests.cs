@@ -1,8 +1,8 @@
 using AxWMPLib;
 using DrataLin;
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using WMPLib;
 using Xunit;
@@ -53,13 +53,13 @@ namespace Tests
         [Fact]
         public void StubUpdateComparesVersionsAndStopsAtCipher()
         {
-            WriteData(new System.Collections.Generic.Dictionary<string, string>(), "1.0.0.0");
+            WriteData(new Dictionary<string, string>(), "1.0.0.0");
             StartServer();
             Call(Home("2001"), "FormHome_Load", null, EventArgs.Empty);
             Assert.True(Logged("Torritix Stub Current Version 1.0.0.0"));
             Assert.True(Logged("Torritix Stub No Update"));
 
-            WriteData(new System.Collections.Generic.Dictionary<string, string>(), "1.0.0.1");
+            WriteData(new Dictionary<string, string>(), "1.0.0.1");
             Call(Home("2001"), "FormHome_Load", null, EventArgs.Empty);
             Assert.True(Logged("Torritix ftp Client got error"));
         }
