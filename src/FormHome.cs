@@ -372,6 +372,8 @@ namespace DrataLin
                 {
                     SplashForm.Log.Info("Get Schedule !messge.IsSuccessStatusCode");
                 }
+                response.Dispose();
+                client.Dispose();
                 if (scheduleResponseobj.msg.Equals("success"))
                 {
                     SplashForm.Log.Info(functionName + " scheduleResponseobj.msg.Equals(success)");
@@ -497,6 +499,8 @@ namespace DrataLin
                     {
                         SplashForm.Log.Info(functionName + " todaysSchedule==null");
                         GetSchedule();
+                        if (todaysSchedule == null)
+                            return;
                     }
 
                     IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
@@ -685,32 +689,38 @@ namespace DrataLin
 
                             if (startedPlay)
                             {
-                                string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
-                                IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
-                                if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                Invoke((MethodInvoker)delegate
                                 {
-                                    SplashForm.Log.Info("!DoesMediaExistInList");
-                                    IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
-                                    axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
-                                    SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
-                                }
-                                dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
+                                    IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                    {
+                                        SplashForm.Log.Info("!DoesMediaExistInList");
+                                        IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
+                                        axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
+                                        SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
+                                    }
+                                    dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                });
                             }
                         }
                         else
                         {
                             if (startedPlay)
                             {
-                                string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
-                                IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
-                                if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                Invoke((MethodInvoker)delegate
                                 {
-                                    SplashForm.Log.Info("!DoesMediaExistInList");
-                                    IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
-                                    axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
-                                    SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
-                                }
-                                dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
+                                    IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                    {
+                                        SplashForm.Log.Info("!DoesMediaExistInList");
+                                        IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
+                                        axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
+                                        SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
+                                    }
+                                    dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                });
                             }
                         }
                     }

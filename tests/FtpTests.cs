@@ -1,5 +1,6 @@
 using DrataLin;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -69,9 +70,16 @@ namespace Tests
             home.todaysSchedule = TodaySchedule("1", "2001", "clip.mp4");
             typeof(FormHome).GetField("ftp", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, new ftp("ftp://127.0.0.1:2121", "user", "secret"));
             typeof(FormHome).GetField("startedPlay", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(home, true);
-            Call(home, "backgroundWorker_FileDownload_DoWork", null, null);
+            // The worker reports to the home screen's window, which exists once the program shows it.
+            Assert.NotEqual(IntPtr.Zero, home.Handle);
+            SplashForm.Log.Info("Test thread");
+            Field<BackgroundWorker>(home, "backgroundWorker_FileDownload").RunWorkerAsync();
+            AxWMPLib.AxWindowsMediaPlayer player = Field<AxWMPLib.AxWindowsMediaPlayer>(home, "axWindowsMediaPlayer_Torritix");
+            Assert.True(WaitUntil(() => player.currentPlaylist.count == 1));
             Assert.Equal("clip bytes", File.ReadAllText(local));
-            Assert.Equal("clip", Field<AxWMPLib.AxWindowsMediaPlayer>(home, "axWindowsMediaPlayer_Torritix").currentPlaylist[0].name);
+            Assert.Equal("clip", player.currentPlaylist[0].name);
+            // The player is changed on the form's thread, not the worker's.
+            Assert.Equal(LoggedThread("Test thread"), LoggedThread("videoPlayList.count :- 1"));
         }
 
         [Fact]

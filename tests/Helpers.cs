@@ -51,6 +51,12 @@ namespace Tests
             return log.GetEvents().Any(e => e.RenderedMessage == message);
         }
 
+        // The name that the log gives the thread that logged the message.
+        protected static string LoggedThread(string message)
+        {
+            return log.GetEvents().First(e => e.RenderedMessage == message).ThreadName;
+        }
+
         // Writes the stand-in server's data file; a running server reads it afresh.
         protected static void WriteData(Dictionary<string, string> machines, string stubVersion, params object[] schedules)
         {
