@@ -71,7 +71,6 @@ namespace DrataLin
         }
         public bool AreEqual(Schedule oldSchedule, Schedule newScheudle)
         {
-            bool IsEquals = true;
             if (oldSchedule == null)
                 return newScheudle == null;
             if (oldSchedule.scheduler_id != newScheudle.scheduler_id)
@@ -104,7 +103,7 @@ namespace DrataLin
                 return false;
             if (oldSchedule.week_day.wk_Sunday != newScheudle.week_day.wk_Sunday)
                 return false;
-            return IsEquals;
+            return true;
         }
         #endregion
         #region Constructors
@@ -193,8 +192,6 @@ namespace DrataLin
                 string FileVersion = versionInfo.FileVersion;
                 
                 SplashForm.Log.Info(string.Format("Torritix Stub Current Version {0}", FileVersion));
-                string Productname = versionInfo.ProductName;
-
                
                 //Api Calling
                 var serverurl = ConfigurationSettings.AppSettings["apihost"].ToString();
@@ -203,14 +200,11 @@ namespace DrataLin
                 client.BaseAddress = new Uri(apiURL);
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 HttpResponseMessage response = client.GetAsync(apiURL).Result;
-                string resstring = string.Empty;
 
                 if (response.IsSuccessStatusCode)
                 {
                     string Json = response.Content.ReadAsStringAsync().Result;
-                    resstring = Json;
-                    VersionResponse tokenResponse = new VersionResponse();
-                    tokenResponse = (VersionResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(VersionResponse));
+                    VersionResponse tokenResponse = (VersionResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(VersionResponse));
                     if (tokenResponse.msg.Equals("success"))
                     {
                         string LatestVersionStub = tokenResponse.version_number; 
@@ -282,7 +276,6 @@ namespace DrataLin
 
         private void KillProcess(string pname)
         {
-            int prcCount = 0;
             foreach (Process p in Process.GetProcesses())
             {
                 try
@@ -293,7 +286,6 @@ namespace DrataLin
 
                         if (Productname == pname)
                         {
-                            prcCount++;
                             p.Kill();
                             SplashForm.Log.Info("Stub Process Killed by Client");
                         }
@@ -315,25 +307,25 @@ namespace DrataLin
                 switch (dt.DayOfWeek)
                 {
                     case DayOfWeek.Monday:
-                        toReturn = sch.week_day.wk_Monday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Monday.Equals("1");
                         break;
                     case DayOfWeek.Tuesday:
-                        toReturn = sch.week_day.wk_Tuesday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Tuesday.Equals("1");
                         break;
                     case DayOfWeek.Wednesday:
-                        toReturn = sch.week_day.wk_Wednesday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Wednesday.Equals("1");
                         break;
                     case DayOfWeek.Thursday:
-                        toReturn = sch.week_day.wk_Thursday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Thursday.Equals("1");
                         break;
                     case DayOfWeek.Friday:
-                        toReturn = sch.week_day.wk_Friday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Friday.Equals("1");
                         break;
                     case DayOfWeek.Saturday:
-                        toReturn = sch.week_day.wk_Saturday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Saturday.Equals("1");
                         break;
                     case DayOfWeek.Sunday:
-                        toReturn = sch.week_day.wk_Sunday.Equals("1") ? true : false;
+                        toReturn = sch.week_day.wk_Sunday.Equals("1");
                         break;
                 }
             }
@@ -360,12 +352,10 @@ namespace DrataLin
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 HttpContent contentPost = new StringContent(jsonSerialzeData, Encoding.UTF8, "application/json");
                 HttpResponseMessage response = client.PostAsync(apiURL, contentPost).Result;
-                string resstring = string.Empty;
                 if (response.IsSuccessStatusCode)
                 {
                     SplashForm.Log.Info("Get Schedule messge.IsSuccessStatusCode");
                     string Json = response.Content.ReadAsStringAsync().Result;
-                    resstring = Json;
                     scheduleResponseobj = (ScheduleResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(ScheduleResponse));
                 }
                 else
@@ -415,7 +405,6 @@ namespace DrataLin
 
         Schedule GetSchedule()
         {
-            bool isNew = false;
             string schedulePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schedule.pbd");
             if (!File.Exists(schedulePath))
             {
@@ -457,7 +446,6 @@ namespace DrataLin
         }
         bool DoesMediaExistInList(IWMPPlaylist list, string videoName)
         {
-            bool returnValue = false;
             for (int i = 0; i < list.count; i++)
             {
                 if (list[i].name.Equals(videoName.Replace(".mp4", "")))
@@ -465,7 +453,7 @@ namespace DrataLin
                     return true;
                 }
             }
-            return returnValue;
+            return false;
         }
 
         private void Pingserver()
@@ -494,7 +482,6 @@ namespace DrataLin
                 {
                     SplashForm.Log.Info("NewSchedule == true");
                     axWindowsMediaPlayer_Torritix.currentPlaylist.clear();
-                    bool TakeApdation = false;
                     if (todaysSchedule == null)
                     {
                         SplashForm.Log.Info(functionName + " todaysSchedule==null");
@@ -516,7 +503,6 @@ namespace DrataLin
                             {
                                 SplashForm.Log.Info("!DoesMediaExistInList");
                                 IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
-                                TakeApdation = true;
                                 axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
                             }
                             else
@@ -557,7 +543,6 @@ namespace DrataLin
                         if (axWindowsMediaPlayer_Torritix.currentPlaylist.count == 0)
                         {
                             SplashForm.Log.Info("videoPlayList.count 0");
-                            bool TakeApdation = false;
                             if (todaysSchedule == null)
                             {
                                 SplashForm.Log.Info(functionName + " todaysSchedule==null");
@@ -577,7 +562,6 @@ namespace DrataLin
                                     {
                                         SplashForm.Log.Info("!DoesMediaExistInList");
                                         IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
-                                        TakeApdation = true;
                                         axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
                                     }
                                     else
@@ -700,7 +684,6 @@ namespace DrataLin
                                         axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
                                         SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
                                     }
-                                    dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
                                 });
                             }
                         }
@@ -719,7 +702,6 @@ namespace DrataLin
                                         axWindowsMediaPlayer_Torritix.currentPlaylist.appendItem(m);
                                         SplashForm.Log.Info("videoPlayList.count :- " + axWindowsMediaPlayer_Torritix.currentPlaylist.count.ToString());
                                     }
-                                    dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
                                 });
                             }
                         }
