@@ -204,7 +204,7 @@ namespace DrataLin
                 if (response.IsSuccessStatusCode)
                 {
                     string Json = response.Content.ReadAsStringAsync().Result;
-                    VersionResponse tokenResponse = (VersionResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(VersionResponse));
+                    VersionResponse tokenResponse = JsonConvert.DeserializeObject<VersionResponse>(Json.Trim());
                     if (tokenResponse.msg.Equals("success"))
                     {
                         string LatestVersionStub = tokenResponse.version_number; 
@@ -356,7 +356,7 @@ namespace DrataLin
                 {
                     SplashForm.Log.Info("Get Schedule messge.IsSuccessStatusCode");
                     string Json = response.Content.ReadAsStringAsync().Result;
-                    scheduleResponseobj = (ScheduleResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(ScheduleResponse));
+                    scheduleResponseobj = JsonConvert.DeserializeObject<ScheduleResponse>(Json.Trim());
                 }
                 else
                 {
@@ -414,7 +414,7 @@ namespace DrataLin
             {
                 string jsonSchedule = File.ReadAllText(schedulePath);
                 Schedule scheduleResponseobj =
-                    (Schedule)JsonConvert.DeserializeObject(jsonSchedule.Trim(), typeof(Schedule));
+                    JsonConvert.DeserializeObject<Schedule>(jsonSchedule.Trim());
 
                 SplashForm.Log.Info("GetSchedule scheduleResponseobj.msg.Equals(success)");
                 DateTime dt = DateTime.Now;

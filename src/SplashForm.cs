@@ -44,7 +44,7 @@ namespace DrataLin
                 HttpContent contentPost = new StringContent(JsonConvert.SerializeObject(registerRequest), Encoding.UTF8, "application/json");
                 HttpResponseMessage response = client.PostAsync(apiURL, contentPost).Result;
                 string Json = response.Content.ReadAsStringAsync().Result;
-                RegisterResponse registerResponse = (RegisterResponse)JsonConvert.DeserializeObject(Json.Trim(), typeof(RegisterResponse));
+                RegisterResponse registerResponse = JsonConvert.DeserializeObject<RegisterResponse>(Json.Trim());
                 return registerResponse ?? new RegisterResponse { result = response.ReasonPhrase };
             }
             catch (Exception ex)
