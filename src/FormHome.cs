@@ -52,15 +52,14 @@ namespace DrataLin
             {
                 try
                 {
-                    Schedule neswSchedule = JsonConvert.DeserializeObject<Schedule>(value);
-                    string strsrvSchedulerID = neswSchedule.scheduler_id;
-                    if (!AreEqual(todaysSchedule, neswSchedule))
+                    Schedule receivedSchedule = JsonConvert.DeserializeObject<Schedule>(value);
+                    if (!AreEqual(todaysSchedule, receivedSchedule))
                     {
-                        SplashForm.Log.Info("Got new schedule from server:-" + strsrvSchedulerID);
-                        todaysSchedule = neswSchedule;
+                        SplashForm.Log.Info("Got new schedule from server:-" + receivedSchedule.scheduler_id);
+                        todaysSchedule = receivedSchedule;
                         NewSchedule = true;
                         startedPlay = false;
-                        SaveSchedule(neswSchedule);
+                        SaveSchedule(receivedSchedule);
                     }
                 }
                 catch (Exception ex)
@@ -69,39 +68,39 @@ namespace DrataLin
                 }
             }
         }
-        public bool AreEqual(Schedule oldSchedule, Schedule newScheudle)
+        public bool AreEqual(Schedule oldSchedule, Schedule newSchedule)
         {
             if (oldSchedule == null)
-                return newScheudle == null;
-            if (oldSchedule.scheduler_id != newScheudle.scheduler_id)
+                return newSchedule == null;
+            if (oldSchedule.scheduler_id != newSchedule.scheduler_id)
                 return false;
-            if (oldSchedule.st_date != newScheudle.st_date)
+            if (oldSchedule.st_date != newSchedule.st_date)
                 return false;
-            if (oldSchedule.ed_date != newScheudle.ed_date)
+            if (oldSchedule.ed_date != newSchedule.ed_date)
                 return false;
-            if (oldSchedule.Videos.Count != newScheudle.Videos.Count)
+            if (oldSchedule.Videos.Count != newSchedule.Videos.Count)
                 return false;
-            if (oldSchedule.Videos.Count.Equals(newScheudle.Videos.Count))
+            if (oldSchedule.Videos.Count.Equals(newSchedule.Videos.Count))
             {
                 for (int i = 0; i < oldSchedule.Videos.Count; i++)
                 {
-                    if (oldSchedule.Videos[i] != newScheudle.Videos[i])
+                    if (oldSchedule.Videos[i] != newSchedule.Videos[i])
                         return false;
                 }
             }
-            if (oldSchedule.week_day.wk_Monday != newScheudle.week_day.wk_Monday)
+            if (oldSchedule.week_day.wk_Monday != newSchedule.week_day.wk_Monday)
                 return false;
-            if (oldSchedule.week_day.wk_Tuesday != newScheudle.week_day.wk_Tuesday)
+            if (oldSchedule.week_day.wk_Tuesday != newSchedule.week_day.wk_Tuesday)
                 return false;
-            if (oldSchedule.week_day.wk_Wednesday != newScheudle.week_day.wk_Wednesday)
+            if (oldSchedule.week_day.wk_Wednesday != newSchedule.week_day.wk_Wednesday)
                 return false;
-            if (oldSchedule.week_day.wk_Thursday != newScheudle.week_day.wk_Thursday)
+            if (oldSchedule.week_day.wk_Thursday != newSchedule.week_day.wk_Thursday)
                 return false;
-            if (oldSchedule.week_day.wk_Friday != newScheudle.week_day.wk_Friday)
+            if (oldSchedule.week_day.wk_Friday != newSchedule.week_day.wk_Friday)
                 return false;
-            if (oldSchedule.week_day.wk_Saturday != newScheudle.week_day.wk_Saturday)
+            if (oldSchedule.week_day.wk_Saturday != newSchedule.week_day.wk_Saturday)
                 return false;
-            if (oldSchedule.week_day.wk_Sunday != newScheudle.week_day.wk_Sunday)
+            if (oldSchedule.week_day.wk_Sunday != newSchedule.week_day.wk_Sunday)
                 return false;
             return true;
         }
@@ -299,7 +298,7 @@ namespace DrataLin
             }
         }
 
-        bool DoseDayHavePlayList(DateTime dt, Schedule sch)
+        bool DoesDayHavePlayList(DateTime dt, Schedule sch)
         {
             bool toReturn = false;
             try
@@ -331,7 +330,7 @@ namespace DrataLin
             }
             catch (Exception ex)
             {
-                SplashForm.Log.Error("DoseDayHavePlayList " + ex.Message);
+                SplashForm.Log.Error("DoesDayHavePlayList " + ex.Message);
             }
             return toReturn;
         }
@@ -344,13 +343,13 @@ namespace DrataLin
                 SplashForm.Log.Info(functionName + " invoked");
                 var serverurl = ConfigurationSettings.AppSettings["apihost"].ToString();
                 string apiURL = serverurl + "/api/videoschedule";
-                string jsonSerialzeData = "{\"is_priority\": \"!is_priority!\"}";
+                string jsonSerializedData = "{\"is_priority\": \"!is_priority!\"}";
                 ScheduleResponse scheduleResponseobj = new ScheduleResponse();
-                jsonSerialzeData = jsonSerialzeData.Replace("!is_priority!", "0");
+                jsonSerializedData = jsonSerializedData.Replace("!is_priority!", "0");
                 HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri(apiURL);
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                HttpContent contentPost = new StringContent(jsonSerialzeData, Encoding.UTF8, "application/json");
+                HttpContent contentPost = new StringContent(jsonSerializedData, Encoding.UTF8, "application/json");
                 HttpResponseMessage response = client.PostAsync(apiURL, contentPost).Result;
                 if (response.IsSuccessStatusCode)
                 {
@@ -380,7 +379,7 @@ namespace DrataLin
                                 DateTime eddt = Convert.ToDateTime(sch.ed_date);
                                 if (dt >= stdt && dt <= eddt)
                                 {
-                                    if (DoseDayHavePlayList(dt, sch))
+                                    if (DoesDayHavePlayList(dt, sch))
                                     {
                                         todaysSchedule = sch;
                                         SaveSchedule(todaysSchedule);
@@ -427,7 +426,7 @@ namespace DrataLin
                         DateTime eddt = Convert.ToDateTime(scheduleResponseobj.ed_date);
                         if (dt >= stdt && dt <= eddt)
                         {
-                            if (DoseDayHavePlayList(dt, scheduleResponseobj))
+                            if (DoesDayHavePlayList(dt, scheduleResponseobj))
                             {
                                 todaysSchedule = scheduleResponseobj;
                                 return todaysSchedule;
@@ -490,7 +489,7 @@ namespace DrataLin
                             return;
                     }
 
-                    IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                    IWMPPlaylist videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
 
                     foreach (string v in todaysSchedule.Videos)
                     {
@@ -499,7 +498,7 @@ namespace DrataLin
                         if (File.Exists(mediaFilePath))
                         {
                             SplashForm.Log.Info("FileExists " + mediaFilePath);
-                            if (!DoesMediaExistInList(dellvideoPlayList, v))
+                            if (!DoesMediaExistInList(videoPlayList, v))
                             {
                                 SplashForm.Log.Info("!DoesMediaExistInList");
                                 IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
@@ -510,9 +509,9 @@ namespace DrataLin
                                 SplashForm.Log.Info("DoesMediaExistInList");
                             }
                         }
-                        dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                        videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
 
-                        if (!startedPlay && dellvideoPlayList.count > 0)
+                        if (!startedPlay && videoPlayList.count > 0)
                         {
                             SplashForm.Log.Info("Going to start the media player");
 
@@ -525,7 +524,7 @@ namespace DrataLin
                         }
                         else
                         {
-                            SplashForm.Log.Info("Not ready to start the media player, startedPlay:" + startedPlay + " dellvideoPlayList.count" + dellvideoPlayList.count);
+                            SplashForm.Log.Info("Not ready to start the media player, startedPlay:" + startedPlay + " videoPlayList.count" + videoPlayList.count);
                         }
                     }
 
@@ -549,7 +548,7 @@ namespace DrataLin
                                 GetSchedule();
                             }
 
-                            IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                            IWMPPlaylist videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
 
                             foreach (string v in todaysSchedule.Videos)
                             {
@@ -558,7 +557,7 @@ namespace DrataLin
                                 if (File.Exists(mediaFilePath))
                                 {
                                     SplashForm.Log.Info("FileExists " + mediaFilePath);
-                                    if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                    if (!DoesMediaExistInList(videoPlayList, v))
                                     {
                                         SplashForm.Log.Info("!DoesMediaExistInList");
                                         IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
@@ -569,9 +568,9 @@ namespace DrataLin
                                         SplashForm.Log.Info("DoesMediaExistInList");
                                     }
                                 }
-                                dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
 
-                                if (!startedPlay && dellvideoPlayList.count > 0)
+                                if (!startedPlay && videoPlayList.count > 0)
                                 {
                                     SplashForm.Log.Info("Going to start the media player");
 
@@ -583,7 +582,7 @@ namespace DrataLin
                                 }
                                 else
                                 {
-                                    SplashForm.Log.Info("Not ready to start the media player, startedPlay:" + startedPlay + " dellvideoPlayList.count" + dellvideoPlayList.count);
+                                    SplashForm.Log.Info("Not ready to start the media player, startedPlay:" + startedPlay + " videoPlayList.count" + videoPlayList.count);
                                 }
                             }
                         }
@@ -676,8 +675,8 @@ namespace DrataLin
                                 Invoke((MethodInvoker)delegate
                                 {
                                     string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
-                                    IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
-                                    if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                    IWMPPlaylist videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    if (!DoesMediaExistInList(videoPlayList, v))
                                     {
                                         SplashForm.Log.Info("!DoesMediaExistInList");
                                         IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);
@@ -694,8 +693,8 @@ namespace DrataLin
                                 Invoke((MethodInvoker)delegate
                                 {
                                     string mediaFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Videos", v);
-                                    IWMPPlaylist dellvideoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
-                                    if (!DoesMediaExistInList(dellvideoPlayList, v))
+                                    IWMPPlaylist videoPlayList = axWindowsMediaPlayer_Torritix.currentPlaylist;
+                                    if (!DoesMediaExistInList(videoPlayList, v))
                                     {
                                         SplashForm.Log.Info("!DoesMediaExistInList");
                                         IWMPMedia m = axWindowsMediaPlayer_Torritix.newMedia(mediaFilePath);

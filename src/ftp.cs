@@ -6,20 +6,20 @@ namespace DrataLin
 {
     public class ftp
     {
-        string host = null;
+        string baseUrl = null;
         string user = null;
         string pass = null;
 
-        public ftp(string hostIP, string userName, string password)
+        public ftp(string url, string userName, string password)
         {
-            host = hostIP;
+            baseUrl = url;
             user = userName;
             pass = password;
         }
 
         FtpWebRequest CreateRequest(string remotePath, string method)
         {
-            FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(host + "/" + remotePath);
+            FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(baseUrl + "/" + remotePath);
             ftpRequest.Credentials = new NetworkCredential(user, pass);
             ftpRequest.UseBinary = true;
             ftpRequest.UsePassive = true;
