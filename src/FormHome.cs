@@ -835,18 +835,18 @@ namespace DrataLin
 
         private void axWindowsMediaPlayer_Torritix_KeyDownEvent(object sender, AxWMPLib._WMPOCXEvents_KeyDownEvent e)
         {
-            if (e.nKeyCode == 91)
+            if (e.nKeyCode == (int)Keys.LWin)
             {
                 FocusTimer.Stop();
                 FocusTimer.Interval = 1000 * 60 * 5;
                 this.WindowState = FormWindowState.Minimized;
                 FocusTimer.Start();
             }
-            else if (e.nKeyCode ==115 && ModifierKeys==Keys.Alt)
+            else if (e.nKeyCode ==(int)Keys.F4 && ModifierKeys==Keys.Alt)
             {
                 _altf4 = true;
             }
-            else if(e.nKeyCode == 27)
+            else if(e.nKeyCode == (int)Keys.Escape)
             {
                 FocusTimer.Stop();
                 FocusTimer.Interval = 1000 * 60 * 5;
