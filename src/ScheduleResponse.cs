@@ -34,7 +34,7 @@ namespace DrataLin
         }
     }
     /// <summary>
-    /// Each day is a string flag; only the shown code's consumers decide which values mean active.
+    /// Each day is a string flag; "1" marks a day on which the schedule plays.
     /// </summary>
     public class Weekdays
     {
