@@ -203,10 +203,10 @@ namespace DrataLin
                 if (response.IsSuccessStatusCode)
                 {
                     string Json = response.Content.ReadAsStringAsync().Result;
-                    VersionResponse tokenResponse = JsonConvert.DeserializeObject<VersionResponse>(Json.Trim());
-                    if (tokenResponse.msg.Equals("success"))
+                    VersionResponse versionResponse = JsonConvert.DeserializeObject<VersionResponse>(Json.Trim());
+                    if (versionResponse.msg.Equals("success"))
                     {
-                        string LatestVersionStub = tokenResponse.version_number; 
+                        string LatestVersionStub = versionResponse.version_number; 
 
                         SplashForm.Log.Info(string.Format("Torritix Stub Updated Version {0}", LatestVersionStub));
 
@@ -412,23 +412,23 @@ namespace DrataLin
             else
             {
                 string jsonSchedule = File.ReadAllText(schedulePath);
-                Schedule scheduleResponseobj =
+                Schedule savedSchedule =
                     JsonConvert.DeserializeObject<Schedule>(jsonSchedule.Trim());
 
                 SplashForm.Log.Info("GetSchedule scheduleResponseobj.msg.Equals(success)");
                 DateTime dt = DateTime.Now;
-                string[] assetIDs = scheduleResponseobj.asset_id.Split(',');
+                string[] assetIDs = savedSchedule.asset_id.Split(',');
                 foreach (string asid in assetIDs)
                 {
                     if (asid.Equals(assetID))
                     {
-                        DateTime stdt = Convert.ToDateTime(scheduleResponseobj.st_date);
-                        DateTime eddt = Convert.ToDateTime(scheduleResponseobj.ed_date);
+                        DateTime stdt = Convert.ToDateTime(savedSchedule.st_date);
+                        DateTime eddt = Convert.ToDateTime(savedSchedule.ed_date);
                         if (dt >= stdt && dt <= eddt)
                         {
-                            if (DoesDayHavePlayList(dt, scheduleResponseobj))
+                            if (DoesDayHavePlayList(dt, savedSchedule))
                             {
-                                todaysSchedule = scheduleResponseobj;
+                                todaysSchedule = savedSchedule;
                                 return todaysSchedule;
                             }
                         }
