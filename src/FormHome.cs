@@ -375,9 +375,7 @@ namespace DrataLin
                         {
                             if (asid.Equals(assetID))
                             {
-                                DateTime stdt = Convert.ToDateTime(sch.st_date);
-                                DateTime eddt = Convert.ToDateTime(sch.ed_date);
-                                if (dt >= stdt && dt <= eddt)
+                                if (dt >= sch.st_date && dt <= sch.ed_date)
                                 {
                                     if (DoesDayHavePlayList(dt, sch))
                                     {
@@ -422,9 +420,7 @@ namespace DrataLin
                 {
                     if (asid.Equals(assetID))
                     {
-                        DateTime stdt = Convert.ToDateTime(savedSchedule.st_date);
-                        DateTime eddt = Convert.ToDateTime(savedSchedule.ed_date);
-                        if (dt >= stdt && dt <= eddt)
+                        if (dt >= savedSchedule.st_date && dt <= savedSchedule.ed_date)
                         {
                             if (DoesDayHavePlayList(dt, savedSchedule))
                             {
@@ -432,7 +428,7 @@ namespace DrataLin
                                 return todaysSchedule;
                             }
                         }
-                        else if (dt >= stdt && dt >= eddt)
+                        else if (dt >= savedSchedule.st_date && dt >= savedSchedule.ed_date)
                         {
                             return GetScheduleFromServer();
                         }
